@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using WifiScannerReceiver.Services;
 using Xunit;
 
@@ -10,11 +11,20 @@ public static class TestFolder
 {
     public static readonly string Path = Directory.CreateTempSubdirectory("wifiscanner-tests").FullName;
     public static string SettingsFile => System.IO.Path.Combine(Path, "WifiScannerReceiver", "settings.json");
+    public static string TypedKeysFile => System.IO.Path.Combine(Path, "typed-keys");
 
     // The settings store writes to the application-data folder, which is XDG_CONFIG_HOME on Linux:
-    // pointed at a temporary folder, the tests never touch the real user's settings.
+    // pointed at a temporary folder, the tests never touch the real user's settings. The stand-in
+    // for user32 reads its log's name from the native environment, hence setenv.
     [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path);
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path);
+        setenv("USER32_STUB_LOG", TypedKeysFile, 1);
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
 }
 
 public class SettingsTests

@@ -150,6 +150,15 @@ public sealed class ScannerServerService : IDisposable
 
     private void OnScan(ScanLogEntry entry)
     {
+        var settings = _settings;
+        if (entry.Data.Length > 0 && settings.KeyboardOutputEnabled)
+        {
+            var (_, message) = _keyboard.TypeText(entry.Data, settings);
+            if (settings.BeepOnScan)
+                Console.Beep();
+            Raise(() => KeyboardStatusChanged?.Invoke(message));
+        }
+
         Raise(() => ScanReceived?.Invoke(entry));
     }
 
