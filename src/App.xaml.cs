@@ -61,7 +61,7 @@ public partial class App : Application
                 window.Topmost = false;
             }
 
-            _tray.Start();
+            _tray.Start(window);
         }
         catch (Exception ex)
         {
@@ -74,8 +74,8 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         _tray?.Stop();
-        // ReleaseMutex throws if this thread does not own the mutex, which is the case in a second
-        // instance whose createdNew was false.
+        // Only the instance that owns the mutex keeps it (see TryAcquireSingleInstance), so a
+        // second instance has nothing to release.
         _mutex?.ReleaseMutex();
         _mutex?.Dispose();
         base.OnExit(e);
@@ -86,6 +86,11 @@ public partial class App : Application
         try
         {
             _mutex = new Mutex(true, MutexName, out bool createdNew);
+            if (!createdNew)
+            {
+                _mutex.Dispose();
+                _mutex = null;
+            }
             return createdNew;
         }
         catch

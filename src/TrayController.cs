@@ -11,8 +11,10 @@ public sealed class TrayController
     private MainWindow? _window;
     private WinForms.NotifyIcon? _icon;
 
-    public void Start()
+    public void Start(MainWindow window)
     {
+        _window = window;
+        _window.Closed += (_, _) => _window = null;
         _icon = new WinForms.NotifyIcon
         {
             Text = "WiFi Scanner Receiver",
@@ -70,8 +72,9 @@ public sealed class TrayController
     private void ShowWindow()
     {
         // A window that was closed, not just hidden, cannot be shown again, so a fresh one is
-        // built; the Closed handler clears the stale reference.
-        if (_window == null || !_window.IsLoaded)
+        // built; the Closed handler clears the stale reference. A hidden window, even one that
+        // never loaded because the app started minimized, is shown as it is.
+        if (_window == null)
         {
             _window = new MainWindow(Services);
             _window.Closed += (_, _) => _window = null;
