@@ -74,7 +74,7 @@ public sealed class ScannerServerService : IDisposable
         PairingChanged?.Invoke();
     }
 
-    /// <summary>Stops listening and drops the phone; nothing is raised once it returns.</summary>
+    /// <summary>Stops listening and drops the phone; the connection raises no more events.</summary>
     public void Dispose()
     {
         lock (_gate)
