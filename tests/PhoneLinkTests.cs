@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using WifiScannerReceiver.Models;
+using WifiScannerReceiver.Services;
 using Xunit;
 
 namespace WifiScannerReceiver.Tests;
@@ -68,7 +69,7 @@ public class PhoneLinkTests : IDisposable
     [Fact]
     public void TakenPortLeavesTheServerStoppedWithoutAThrow()
     {
-        var other = new TcpListener(IPAddress.Any, 8765);
+        var other = new TcpListener(IPAddress.Any, ScannerServerService.Port);
         other.Start();
         try
         {
